@@ -34,87 +34,91 @@ namespace DomainObjects.Mapper
 				this.Visible = true;
 				Cursor.Current = Cursors.WaitCursor;
 				this.BeginUpdate();
-
-				this.Nodes.Clear();
-
-				// Index of the class node just added, so the child folders can be reached as
-				// Nodes[i].Nodes[0..3].
-				int i = 0;
-				foreach (ClassDescriptor classDescriptor in descriptorRepository.DeclaredClassDescriptors)
+				try
 				{
-					TreeNode classNode = new TreeNode(GetNonQualifiedClassName(classDescriptor.ClassName), 
-						0, 1);
-					classNode.Tag = classDescriptor;
-					this.Nodes.Add(classNode);
+					this.Nodes.Clear();
 
-					// Folder order matters: subclasses go in Nodes[0], fields in Nodes[1],
-					// references in Nodes[2] and collections in Nodes[3], so inserting a folder
-					// shifts every index used below.
-					TreeNode subclassNode = new TreeNode("Subclasses", 8, 9);
-					this.Nodes[i].Nodes.Add(subclassNode);
-
-					foreach (ClassDescriptor subClassDescriptor in classDescriptor.GetSubClassDescriptors())
+					// Index of the class node just added, so the child folders can be reached as
+					// Nodes[i].Nodes[0..3].
+					int i = 0;
+					foreach (ClassDescriptor classDescriptor in descriptorRepository.DeclaredClassDescriptors)
 					{
-						TreeNode subClassNode = new TreeNode(GetNonQualifiedClassName(subClassDescriptor.ClassName), 
-							6, 7); 
-						subClassNode.Tag = subClassDescriptor;
+						TreeNode classNode = new TreeNode(GetNonQualifiedClassName(classDescriptor.ClassName), 
+							0, 1);
+						classNode.Tag = classDescriptor;
+						this.Nodes.Add(classNode);
 
-						this.Nodes[i].Nodes[0].Nodes.Add(subClassNode);					
-					}
+						// Folder order matters: subclasses go in Nodes[0], fields in Nodes[1],
+						// references in Nodes[2] and collections in Nodes[3], so inserting a folder
+						// shifts every index used below.
+						TreeNode subclassNode = new TreeNode("Subclasses", 8, 9);
+						this.Nodes[i].Nodes.Add(subclassNode);
 
-					TreeNode fieldNode = new TreeNode("Fields", 8, 9);
-					this.Nodes[i].Nodes.Add(fieldNode);
-
-					// Primary key fields are listed first, followed by the other declared fields,
-					// all under the same Fields folder.
-					if (classDescriptor.DeclaredPrimaryKeyDescriptor != null)
-					{
-						foreach (FieldDescriptor fieldDescriptor in classDescriptor.DeclaredPrimaryKeyDescriptor.FieldDescriptors)
+						foreach (ClassDescriptor subClassDescriptor in classDescriptor.GetSubClassDescriptors())
 						{
-							// Field nodes get no Tag, unlike class, subclass, reference and
-							// collection nodes, which keep their descriptor.
+							TreeNode subClassNode = new TreeNode(GetNonQualifiedClassName(subClassDescriptor.ClassName), 
+								6, 7); 
+							subClassNode.Tag = subClassDescriptor;
+
+							this.Nodes[i].Nodes[0].Nodes.Add(subClassNode);					
+						}
+
+						TreeNode fieldNode = new TreeNode("Fields", 8, 9);
+						this.Nodes[i].Nodes.Add(fieldNode);
+
+						// Primary key fields are listed first, followed by the other declared fields,
+						// all under the same Fields folder.
+						if (classDescriptor.DeclaredPrimaryKeyDescriptor != null)
+						{
+							foreach (FieldDescriptor fieldDescriptor in classDescriptor.DeclaredPrimaryKeyDescriptor.FieldDescriptors)
+							{
+								// Field nodes get no Tag, unlike class, subclass, reference and
+								// collection nodes, which keep their descriptor.
+								TreeNode fieldDescriptorNode = new TreeNode(fieldDescriptor.FieldName, 10, 11);
+								this.Nodes[i].Nodes[1].Nodes.Add(fieldDescriptorNode);
+							}
+						}
+
+						foreach (FieldDescriptor fieldDescriptor in classDescriptor.DeclaredNonPrimaryKeyFieldDescriptors)
+						{
 							TreeNode fieldDescriptorNode = new TreeNode(fieldDescriptor.FieldName, 10, 11);
 							this.Nodes[i].Nodes[1].Nodes.Add(fieldDescriptorNode);
 						}
+
+						TreeNode referenceNode = new TreeNode("References", 8, 9);
+						this.Nodes[i].Nodes.Add(referenceNode);
+
+						foreach (ReferenceDescriptor referenceDescriptor in classDescriptor.DeclaredReferenceDescriptors)
+						{
+							TreeNode referenceDescriptorNode = new TreeNode(GetNonQualifiedClassName(referenceDescriptor.RelatedClassName), 
+								2, 3); 
+							referenceDescriptorNode.Tag = referenceDescriptor; 
+
+							this.Nodes[i].Nodes[2].Nodes.Add(referenceDescriptorNode);
+						}
+
+						TreeNode collectionNode = new TreeNode("Collections", 8, 9);
+						this.Nodes[i].Nodes.Add(collectionNode);
+
+						foreach (CollectionDescriptor collectionDescriptor in classDescriptor.DeclaredCollectionDescriptors)
+						{
+							TreeNode collectionDescriptorNode = new TreeNode(GetNonQualifiedClassName(collectionDescriptor.RelatedClassName), 
+								4, 5); 
+							collectionDescriptorNode.Tag = collectionDescriptor; 
+
+							this.Nodes[i].Nodes[3].Nodes.Add(collectionDescriptorNode);
+						}
+
+						i++;
 					}
-
-					foreach (FieldDescriptor fieldDescriptor in classDescriptor.DeclaredNonPrimaryKeyFieldDescriptors)
-					{
-						TreeNode fieldDescriptorNode = new TreeNode(fieldDescriptor.FieldName, 10, 11);
-						this.Nodes[i].Nodes[1].Nodes.Add(fieldDescriptorNode);
-					}
-
-					TreeNode referenceNode = new TreeNode("References", 8, 9);
-					this.Nodes[i].Nodes.Add(referenceNode);
-
-					foreach (ReferenceDescriptor referenceDescriptor in classDescriptor.DeclaredReferenceDescriptors)
-					{
-						TreeNode referenceDescriptorNode = new TreeNode(GetNonQualifiedClassName(referenceDescriptor.RelatedClassName), 
-							2, 3); 
-						referenceDescriptorNode.Tag = referenceDescriptor; 
-
-						this.Nodes[i].Nodes[2].Nodes.Add(referenceDescriptorNode);
-					}
-
-					TreeNode collectionNode = new TreeNode("Collections", 8, 9);
-					this.Nodes[i].Nodes.Add(collectionNode);
-
-					foreach (CollectionDescriptor collectionDescriptor in classDescriptor.DeclaredCollectionDescriptors)
-					{
-						TreeNode collectionDescriptorNode = new TreeNode(GetNonQualifiedClassName(collectionDescriptor.RelatedClassName), 
-							4, 5); 
-						collectionDescriptorNode.Tag = collectionDescriptor; 
-
-						this.Nodes[i].Nodes[3].Nodes.Add(collectionDescriptorNode);
-					}
-
-					i++;
 				}
-
-				// This step and EndUpdate are skipped if an exception escapes the loop, so the
-				// wait cursor stays and drawing stays suspended.
-				Cursor.Current = Cursors.Default;
-				this.EndUpdate();
+				finally
+				{
+					// Also when an exception escapes the loop, so the wait cursor goes and
+					// drawing resumes.
+					Cursor.Current = Cursors.Default;
+					this.EndUpdate();
+				}
 			}
 			else
 			{

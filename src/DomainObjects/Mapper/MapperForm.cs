@@ -358,11 +358,8 @@ namespace DomainObjects.Mapper
 			{	
 				_descriptorRepository = new DescriptorRepository();								
 				creationSucceeded = true;
+				SetMapperControlState("Created repository.");
 			}
-
-			// Runs even when closing was cancelled, so the status text says "Created" although the
-			// old repository stays.
-			SetMapperControlState("Created repository.");
 
 			return creationSucceeded;
 		}
@@ -524,7 +521,7 @@ namespace DomainObjects.Mapper
 			if (!ValidationUtil.IsNullOrEmpty(panelMessage))
 			{
 				// The message is a format string, so literal braces in panelMessage must be
-				// doubled.
+				// doubled; pass text that may hold braces as an argument to "{0}".
 				_messageBox.Text = string.Format(panelMessage, formatArgs);
 			}
 			else
@@ -561,9 +558,7 @@ namespace DomainObjects.Mapper
 
 				List<string> messages = _descriptorRepository.InsertRelationshipDescriptorIds();
 
-				// The result is used as the format string, so braces in the returned messages can
-				// make string.Format throw.
-				SetMapperControlState(GetOutputMessage(messages));
+				SetMapperControlState("{0}", GetOutputMessage(messages));
 			}
 			catch (Exception caughtException)
 			{
@@ -582,7 +577,7 @@ namespace DomainObjects.Mapper
                 
 				List<string> messages = _descriptorRepository.ValidateAgainstSchema();
 
-				SetMapperControlState(GetOutputMessage(messages));
+				SetMapperControlState("{0}", GetOutputMessage(messages));
 			}
 			catch (Exception caughtException)
 			{
