@@ -311,34 +311,31 @@ namespace DomainObjects.Mapper
 		public bool OpenDescriptorRepository(string pathToRepositoryFile)
 		{
 			bool openSucceeded = false;
-			if (CloseDescriptorRepository())
+			// When no path is given, the user is asked before the current repository is closed;
+			// a cancelled dialog leaves the path null, so nothing is closed or loaded.
+			if (ValidationUtil.IsNullOrEmpty(pathToRepositoryFile))
 			{
-				// When no path is given, the user is asked; a cancelled dialog leaves the path
-				// null, so nothing is loaded.
-				if (ValidationUtil.IsNullOrEmpty(pathToRepositoryFile))
+				DialogResult openFileDialogResult = _openFileDialog.ShowDialog(this);
+				if (openFileDialogResult == DialogResult.OK)
 				{
-					DialogResult openFileDialogResult = _openFileDialog.ShowDialog(this);
-					if (openFileDialogResult == DialogResult.OK)
-					{
-						pathToRepositoryFile = _openFileDialog.FileName;
-					}
+					pathToRepositoryFile = _openFileDialog.FileName;
 				}
+			}
 
-				if (pathToRepositoryFile != null)
+			if (pathToRepositoryFile != null && CloseDescriptorRepository())
+			{
+				try
 				{
-					try
-					{
-						_descriptorRepository = DescriptorRepository.LoadFromFileSystem(pathToRepositoryFile, false, false);
+					_descriptorRepository = DescriptorRepository.LoadFromFileSystem(pathToRepositoryFile, false, false);
 
-						SetMapperControlState("Opened repository file at {0}", pathToRepositoryFile);
-						openSucceeded = true;
-					}
-					catch (Exception caughtException)
-					{
-						MessageBox.Show(this, 
-							"Can't open file: " + pathToRepositoryFile + "\r\n" + caughtException.Message, Application.ProductName);
-						openSucceeded = false;
-					}
+					SetMapperControlState("Opened repository file at {0}", pathToRepositoryFile);
+					openSucceeded = true;
+				}
+				catch (Exception caughtException)
+				{
+					MessageBox.Show(this, 
+						"Can't open file: " + pathToRepositoryFile + "\r\n" + caughtException.Message, Application.ProductName);
+					openSucceeded = false;
 				}
 			}
 
