@@ -139,9 +139,8 @@ namespace DomainObjects.Metadata
 		/// </summary>
 		public List<string> InsertRelationshipDescriptorIds()
 		{
-			List<RelationshipDescriptor> relationshipDescriptors = _declaredClassDescriptors
-				.SelectMany(classDescriptor => classDescriptor.GetDeclaredRelationshipDescriptors()).ToList();
-			HashSet<string> usedIds = new HashSet<string>(relationshipDescriptors
+			HashSet<string> usedIds = new HashSet<string>(_declaredClassDescriptors
+				.SelectMany(classDescriptor => classDescriptor.GetDeclaredRelationshipDescriptors())
 				.Where(relationshipDescriptor => !ValidationUtil.IsNullOrEmpty(relationshipDescriptor.Id))
 				.Select(relationshipDescriptor => relationshipDescriptor.Id));
 
