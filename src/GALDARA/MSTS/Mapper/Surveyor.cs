@@ -140,14 +140,14 @@ namespace GALDARA.MSTS.Mapper
 
 						if(a < minX)
 							minX = a;
-						else if(a > maxX)
+						if(a > maxX)
 							maxX = a;
 
 						a = 2048*((Value)vs[9]).ToInt() + ((Value)vs[12]).ToFloat();
 						
 						if(a < minY)
 							minY = a;
-						else if(a > maxY)
+						if(a > maxY)
 							maxY = a;
 					}
 				}
@@ -159,14 +159,14 @@ namespace GALDARA.MSTS.Mapper
 					float a = 2048*((Value)ob[4])   .ToInt() + ((Value)ob[6])   .ToFloat();
 					if(a < minX)
 						minX = a;
-					else if(a > maxX)
+					if(a > maxX)
 						maxX = a;
 
 					a = 2048*((Value)ob[5])   .ToInt() + ((Value)ob[8])   .ToFloat();
 
 					if(a < minY)
 						minY = a;
-					else if(a > maxY)
+					if(a > maxY)
 						maxY = a;
 				}
 			}
@@ -408,6 +408,8 @@ namespace GALDARA.MSTS.Mapper
 			}
 
 			graphic.Flush ();
+			graphic.Dispose ();
+			font.Dispose ();
 			return true;
 		}
 
@@ -681,6 +683,7 @@ namespace GALDARA.MSTS.Mapper
 					height0 += step;
 					height1 += nstep;
 				}
+				littleFont.Dispose ();
 			}
 
 			// lets paint
@@ -739,6 +742,8 @@ namespace GALDARA.MSTS.Mapper
 			}
 
 			graphic.Flush ();
+			graphic.Dispose ();
+			font.Dispose ();
 			return true;
 		}
 
