@@ -35,6 +35,9 @@ namespace Mapper
 
             //Ask for feed name
             String Title = Microsoft.VisualBasic.Interaction.InputBox("Please enter a name for the PushPin collection:", "Save my collection", DefaultTitle, -1, -1);
+            //Cancel returns an empty name: save nothing
+            if (Title.Length == 0)
+                return;
             //Create feed title
             XmlElement titleele = xmlDoc.CreateElement("title");
             titleele.InnerText = Title;
@@ -76,7 +79,7 @@ namespace Mapper
             rss.AppendChild(channel);
             xmlDoc.AppendChild(rss);
 
-            Title = Uri.EscapeUriString(Title);
+            Title = Uri.EscapeDataString(Title);
             String Path = Application.UserAppDataPath + "\\";
             String Extension = ".xml";
             String FileName = Path + Title + Extension;
@@ -129,6 +132,9 @@ namespace Mapper
         public String AddFeed(String url) {
             //Ask user to name feedm
             String name = Microsoft.VisualBasic.Interaction.InputBox("Please enter a name for this Feed:", "Save this feed", "My feed", -1, -1);
+            //Cancel returns an empty name: save nothing
+            if (name.Length == 0)
+                return name;
 
             XmlDocument cfile = new XmlDocument();
             cfile.XmlResolver = null;
@@ -137,7 +143,7 @@ namespace Mapper
             try {
                 cfile.Load(Application.UserAppDataPath + "\\MapperURLs.dat");
             }
-            catch (Exception) {
+            catch (FileNotFoundException) {
                 cfile.AppendChild(cfile.CreateElement("Feeds"));
             }
 
@@ -216,18 +222,18 @@ namespace Mapper
             for (int i = 0; i < CollectionFiles.Length; i++) {
                 XmlDocument collection = new XmlDocument();
                 collection.XmlResolver = null;
-                collection.Load(CollectionFiles[i]);
 
                 //Get title
                 String Title;
                 try {
+                    collection.Load(CollectionFiles[i]);
                     Title = collection.SelectNodes("/rss/channel/title").Item(0).InnerText;
                     if (Title.Length == 0) {
                         Title = StripPath(CollectionFiles[i]);
                     }
                 }
                 catch (Exception) {
-                    //Collection didnt have title, skip this item
+                    //Collection could not be read or didnt have title, skip this item
                     continue;
                 }
 
@@ -277,8 +283,8 @@ namespace Mapper
                                     Result += ",";
                                 first = false;
                                 Result += "{\n";
-                                Result += "long: " + longitude.InnerText + ",\n";
-                                Result += "lat: " + latitude.InnerText + ",\n";
+                                Result += "long: " + ToNumber(longitude.InnerText) + ",\n";
+                                Result += "lat: " + ToNumber(latitude.InnerText) + ",\n";
                                 Result += "title: '" + Escape(title.InnerText) + "',\n";
                                 Result += "description: '" + Escape(description.InnerText) + "'\n";
                                 Result += "}\n";
@@ -294,6 +300,10 @@ namespace Mapper
 
         private String Escape(String input) {
             return input.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\n", "\\n").Replace("\r", "");
+        }
+
+        private String ToNumber(String input) {
+            return Double.Parse(input, System.Globalization.CultureInfo.InvariantCulture).ToString("R", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         private String StripPath(String Path) {
