@@ -27,10 +27,10 @@ namespace GALDARA.MSTS.Mapper
 			this.routeFolder = routeFolder;
 			try
 			{
-				ArrayToken ssB = (ArrayToken)route[0];
+				ArrayToken routeFile = (ArrayToken)route[0];
 				// The file name is stored quoted, so the quotes are stripped before ".tdb" is
 				// appended.
-				string tdbPath = ((ValueList)ssB)["FileName"].ToString().Replace("\"",  "") + ".tdb";
+				string tdbPath = ((ValueList)routeFile)["FileName"].ToString().Replace("\"",  "") + ".tdb";
 				tdbPath = routeFolder + @"\" + tdbPath;
 				tdb = (T.File)TokenFile.ReadFile(tdbPath);
 			}
@@ -124,15 +124,15 @@ namespace GALDARA.MSTS.Mapper
 			int i;
 			for (i = 1; i < nodes.Count; i++)
 			{
-				Token obj = (Token)((ValueList)nodes)[i];
+				Token node = (Token)((ValueList)nodes)[i];
 
-				Token o = (Token)((ValueList)obj)["TrVectorNode"];
-				if (o != null)
+				Token vectorNode = (Token)((ValueList)node)["TrVectorNode"];
+				if (vectorNode != null)
 				{
-					Token nn = (Token)((ValueList)o)["TrVectorSections"];
-					for (int j = 1; j < nn.Count; j++)
+					Token sections = (Token)((ValueList)vectorNode)["TrVectorSections"];
+					for (int j = 1; j < sections.Count; j++)
 					{
-						ValueList vs = (ValueList)((ValueList)nn)[j];
+						ValueList vs = (ValueList)((ValueList)sections)[j];
 
 						// World position is the tile index times 2048 plus the offset inside the
 						// tile. Tile 3 with offset 100 gives 6244.
@@ -153,16 +153,16 @@ namespace GALDARA.MSTS.Mapper
 				}
 				else
 				{
-					Token ob = (Token)((ValueList)obj)["UiD"];
+					Token uid = (Token)((ValueList)node)["UiD"];
 
 					// Nodes without vector sections take their position from their UiD.
-					float a = 2048*((Value)ob[4])   .ToInt() + ((Value)ob[6])   .ToFloat();
+					float a = 2048*((Value)uid[4])   .ToInt() + ((Value)uid[6])   .ToFloat();
 					if(a < minX)
 						minX = a;
 					if(a > maxX)
 						maxX = a;
 
-					a = 2048*((Value)ob[5])   .ToInt() + ((Value)ob[8])   .ToFloat();
+					a = 2048*((Value)uid[5])   .ToInt() + ((Value)uid[8])   .ToFloat();
 
 					if(a < minY)
 						minY = a;
@@ -172,9 +172,7 @@ namespace GALDARA.MSTS.Mapper
 			}
 
 			this.width = width;
-			// The field is set as well as the parameter, because Locate and the label clamping
-			// read this.height.
-			this.height = height = (int) (width * (maxY - minY) / (maxX - minX));
+			this.height = (int) (width * (maxY - minY) / (maxX - minX));
 			float scale = width / (maxX - minX);
 
 			// make some room for titles
@@ -258,8 +256,8 @@ namespace GALDARA.MSTS.Mapper
 						float wtileX = 2048 * Int32.Parse(wfile.Name.Substring(1, 7));
 						float wtileY = 2048 * Int32.Parse(wfile.Name.Substring(8, 7));
 						w.File wTile = (w.File) TokenFile.ReadFile(wfile.FullName);
-						ArrayToken ttS = (ArrayToken)wTile[0];
-						foreach (Token trItem in ttS)
+						ArrayToken trWorldFile = (ArrayToken)wTile[0];
+						foreach (Token trItem in trWorldFile)
 						{
 							if (trItem is w.File_.Tr_WorldFile_.Pickup)
 							{
@@ -287,29 +285,28 @@ namespace GALDARA.MSTS.Mapper
 			}
 
 			// draw tracks
-			Token ns = ((ValueList)tdb)[0][1];
-			for (i = 1; i < ns.Count; i++)
+			for (i = 1; i < nodes.Count; i++)
 			{
-				Token n = (Token)((ValueList)ns)[i];
+				Token node = (Token)((ValueList)nodes)[i];
 
-				Token o = (Token)((ValueList)n)["TrVectorNode"];
-				if (o != null)
+				Token vectorNode = (Token)((ValueList)node)["TrVectorNode"];
+				if (vectorNode != null)
 				{
-					Token nn = (Token)((ValueList)o)["TrVectorSections"];
+					Token sections = (Token)((ValueList)vectorNode)["TrVectorSections"];
 
 					// Drawing starts at the first section and joins each later section to the one
 					// before it.
-					ValueList vs = (ValueList)((ValueList)nn)[1];
+					ValueList vs = (ValueList)((ValueList)sections)[1];
 
 					// location of first point
 					float x = 5 + scale * (2048 * ((Value)vs[8]).ToInt() + ((Value)vs[10]).ToFloat()  - minX);
 					float y = 5 + scale * (maxY - (2048 * ((Value)vs[9]).ToInt() + ((Value)vs[12]).ToFloat()));
 					float x0, y0;
 
-					for (int j = 2; j < nn.Count; j++)
+					for (int j = 2; j < sections.Count; j++)
 					{
 						// other points
-						vs = (ValueList)((ValueList)nn)[j];
+						vs = (ValueList)((ValueList)sections)[j];
 
 						x0 = 5 + scale * (2048 * ((Value)vs[8]).ToInt() + ((Value)vs[10]).ToFloat()  - minX);
 						y0 = 5 + scale * (maxY - (2048 * ((Value)vs[9]).ToInt() + ((Value)vs[12]).ToFloat()));
@@ -322,14 +319,14 @@ namespace GALDARA.MSTS.Mapper
 					}
 					// the next part of the track
 
-					Token ta = (Token)((ValueList)n)[2];
-					Token tb = (Token)((ValueList)ta)[3];
-					uint k = ((Value)tb[0]).ToUInt();
-					n = (Token)((ValueList)ns)[(int)k];
-					Token tc = (Token)((ValueList)n)["UiD"];
+					Token trpins = (Token)((ValueList)node)[2];
+					Token trpin = (Token)((ValueList)trpins)[3];
+					uint k = ((Value)trpin[0]).ToUInt();
+					node = (Token)((ValueList)nodes)[(int)k];
+					Token uid = (Token)((ValueList)node)["UiD"];
 
-					x0 = 5 + scale * (2048 * ((Value)tc[4]).ToInt() + ((Value)tc[6]).ToFloat()  - minX);
-					y0 = 5 + scale * (maxY - (2048 * ((Value)tc[5]).ToInt() + ((Value)tc[8]).ToFloat()));
+					x0 = 5 + scale * (2048 * ((Value)uid[4]).ToInt() + ((Value)uid[6]).ToFloat()  - minX);
+					y0 = 5 + scale * (maxY - (2048 * ((Value)uid[5]).ToInt() + ((Value)uid[8]).ToFloat()));
 
 					graphic.DrawLine (Pens.Black, x,  y,  x0, y0);
 				}
@@ -340,8 +337,8 @@ namespace GALDARA.MSTS.Mapper
 			if (((ValueList)tdb)[0].Count > 2)
 			{
 				Token tritemtable = ((ValueList)tdb)[0][2];
-				Hashtable pfs = new Hashtable();
-				Hashtable sps = new Hashtable();
+				Hashtable stationNames = new Hashtable();
+				Hashtable milepostTexts = new Hashtable();
 				rectangles = new ArrayList();
 				for (i = 1; i < tritemtable.Count; i++)
 				{
@@ -357,7 +354,7 @@ namespace GALDARA.MSTS.Mapper
 							{
 								// Hashtable.Add throws on a duplicate key, so the empty catch
 								// below draws each station name only once.
-								pfs.Add (text, null);
+								stationNames.Add (text, null);
 
 								float x = scale * (2048 * ((Value)tritemrdata[3]).ToInt() + ((Value)tritemrdata[0]).ToFloat()  - minX);
 								float y = scale * (maxY - (2048 * ((Value)tritemrdata[4]).ToInt() + ((Value)tritemrdata[2]).ToFloat()));
@@ -365,8 +362,8 @@ namespace GALDARA.MSTS.Mapper
 								size = graphic.MeasureString (text, font);
 								// Station names go through Locate so they do not overlap one
 								// another. Mileposts are only clamped to the image.
-								PointF l =  Locate (x, y, size.Width, size.Height);
-								graphic.DrawString (text, font, Brushes.DarkGreen, l.X, l.Y);
+								PointF location =  Locate (x, y, size.Width, size.Height);
+								graphic.DrawString (text, font, Brushes.DarkGreen, location.X, location.Y);
 							}
 							catch 
 							{
@@ -387,7 +384,7 @@ namespace GALDARA.MSTS.Mapper
 							{
 								text = ((Token)((ValueList)speedpostdata)[speedpostdata.Count - 2]).ToString();
 								// Duplicate milepost texts throw here and are skipped.
-								sps.Add (text, null);
+								milepostTexts.Add (text, null);
 
 								float x = scale * (2048 * ((Value)tritemrdata[3]).ToInt() + ((Value)tritemrdata[0]).ToFloat()  - minX);
 								float y = scale * (maxY - (2048 * ((Value)tritemrdata[4]).ToInt() + ((Value)tritemrdata[2]).ToFloat()));
@@ -445,23 +442,23 @@ namespace GALDARA.MSTS.Mapper
 			maxY = float.MinValue;
 	
 			Token nodes = ((ValueList)tdb)[0][1];
-			Node[] ns = new Node[nodes.Count - 1];
+			Node[] profileNodes = new Node[nodes.Count - 1];
 			for (int i = 1 ; i < nodes.Count; i++)
 			{
-				Token n = (Token)((ValueList)nodes)[i];
-				Node vs = new Node(); 
-				vs.id = (uint)i;
-				vs.distance = float.MaxValue;
-				vs.node = n;
-				ns[i-1] = vs; 
+				Token node = (Token)((ValueList)nodes)[i];
+				Node profileNode = new Node(); 
+				profileNode.id = (uint)i;
+				profileNode.distance = float.MaxValue;
+				profileNode.node = node;
+				profileNodes[i-1] = profileNode; 
 
-				Token o = (Token)((ValueList)n)["TrVectorNode"];
-				if (o != null)
+				Token vectorNode = (Token)((ValueList)node)["TrVectorNode"];
+				if (vectorNode != null)
 				{
-					vs.vector = true;
-					Token nn = (Token)((ValueList)o)["TrVectorSections"];
+					profileNode.vector = true;
+					Token sections = (Token)((ValueList)vectorNode)["TrVectorSections"];
 					
-					ValueList vl = (ValueList)((ValueList)nn)[1];
+					ValueList vl = (ValueList)((ValueList)sections)[1];
 
 					float x1 = 2048 * ((Value)vl[8]).ToInt() + ((Value)vl[10]).ToFloat();
 					// In the profile, element 11 is elevation; elements 10 and 12 give the
@@ -476,16 +473,16 @@ namespace GALDARA.MSTS.Mapper
 
 					float x0, y0, z0;
 
-					for (int j = 2; j < nn.Count; j++)
+					for (int j = 2; j < sections.Count; j++)
 					{
-						vl = (ValueList)((ValueList)nn)[j];
+						vl = (ValueList)((ValueList)sections)[j];
 
 						x0 = 2048 * ((Value)vl[8]).ToInt() + ((Value)vl[10]).ToFloat();
 						y0 = ((Value)vl[11]).ToFloat();
 						z0 = 2048 * ((Value)vl[9]).ToInt() + ((Value)vl[12]).ToFloat();
 
 						// length calculation
-						vs.length += (float) Math.Sqrt((x1-x0)*(x1-x0) + (y1-y0)*(y1-y0) + (z1-z0)*(z1-z0));
+						profileNode.length += (float) Math.Sqrt((x1-x0)*(x1-x0) + (y1-y0)*(y1-y0) + (z1-z0)*(z1-z0));
 
 						// transfer
 						x1 = x0;
@@ -498,17 +495,17 @@ namespace GALDARA.MSTS.Mapper
 							maxY = y1;
 					}
 
-					Token tritemtable = (Token)((ValueList)n)[2];
-					Token tritemdata = (Token)((ValueList)tritemtable)[3];
-					uint k = ((Value)tritemdata[0]).ToUInt();
-					n = (Token)((ValueList)nodes)[(int)k];
-					Token p = (Token)((ValueList)n)[2];
+					Token trpins = (Token)((ValueList)node)[2];
+					Token trpin = (Token)((ValueList)trpins)[3];
+					uint k = ((Value)trpin[0]).ToUInt();
+					node = (Token)((ValueList)nodes)[(int)k];
+					Token uid = (Token)((ValueList)node)[2];
 
-					x0 = 2048 * ((Value)p[4]).ToInt() + ((Value)p[6]).ToFloat();
-					y0 = ((Value)p[7]).ToFloat();
-					z0 = 2048 * ((Value)p[5]).ToInt() + ((Value)p[8]).ToFloat();
+					x0 = 2048 * ((Value)uid[4]).ToInt() + ((Value)uid[6]).ToFloat();
+					y0 = ((Value)uid[7]).ToFloat();
+					z0 = 2048 * ((Value)uid[5]).ToInt() + ((Value)uid[8]).ToFloat();
 
-					vs.length += (float) Math.Sqrt((x1-x0)*(x1-x0) + (y1-y0)*(y1-y0) + (z1-z0)*(z1-z0));
+					profileNode.length += (float) Math.Sqrt((x1-x0)*(x1-x0) + (y1-y0)*(y1-y0) + (z1-z0)*(z1-z0));
 
 					if (minY > y0)
 						minY = y0;
@@ -517,7 +514,7 @@ namespace GALDARA.MSTS.Mapper
 				}
 			}
 
-			return ns;
+			return profileNodes;
 		}
 
 		/// <summary>
@@ -547,7 +544,7 @@ namespace GALDARA.MSTS.Mapper
 				}
 
 				// add links from current
-				float f = current.distance + current.length;
+				float distance = current.distance + current.length;
 				Token trpins = (Token)((ValueList)current.node)["TrPins"];
 				// Pin entries from index 2 on name adjacent nodes. Entries that fail to parse or
 				// point outside the array are skipped by the empty catch.
@@ -559,9 +556,9 @@ namespace GALDARA.MSTS.Mapper
 						uint k = ((Value)(Token)((ValueList)trpins)[j]).ToUInt();
 						// Node ids start at 1, so the array index is id - 1.
 						Node adjacent = nodes[k-1];
-						if (adjacent.distance > f)
+						if (adjacent.distance > distance)
 						{
-							adjacent.distance = f;
+							adjacent.distance = distance;
 							if (!adjacent.flag)
 							{
 								ready[countReady++] = adjacent;
@@ -760,18 +757,18 @@ namespace GALDARA.MSTS.Mapper
 
 			float z2 = vector.d2;
 
-			Token ny = (Token)((ValueList)vector.node)[1];
-			Token nx = (Token)((ValueList)ny)[0];
+			Token vectorNode = (Token)((ValueList)vector.node)[1];
+			Token sections = (Token)((ValueList)vectorNode)[0];
 
 
-			Token tr = (Token)((ValueList)vector.node)[2];
-			Token l = (Token)((ValueList)tr)[3];
-			uint j = ((Value)((ValueList)l)[0]).ToUInt();
+			Token trpins = (Token)((ValueList)vector.node)[2];
+			Token trpin = (Token)((ValueList)trpins)[3];
+			uint endNodeId = ((Value)((ValueList)trpin)[0]).ToUInt();
 			ValueList vl;
 
-			if (junction.id != j)
+			if (junction.id != endNodeId)
 			{
-				vl = (ValueList)((ValueList)nx)[1];
+				vl = (ValueList)((ValueList)sections)[1];
 
 				float x1 = 2048 * ((Value)vl[8]).ToInt() + ((Value)vl[10]).ToFloat();
 				float y1 = ((Value)vl[11]).ToFloat();
@@ -779,9 +776,9 @@ namespace GALDARA.MSTS.Mapper
 				float y2 = y1;
 				float x0, y0, z0;
 
-				for (int i = 2; i < nx.Count; i++)
+				for (int i = 2; i < sections.Count; i++)
 				{
-					vl = (ValueList)((ValueList)nx)[i];
+					vl = (ValueList)((ValueList)sections)[i];
 
 					x0 = 2048 * ((Value)vl[8]).ToInt() + ((Value)vl[10]).ToFloat();
 					y0 = ((Value)vl[11]).ToFloat();
@@ -797,16 +794,14 @@ namespace GALDARA.MSTS.Mapper
 					z1 = z0;
 					z2 = vector.d2;
 				}
-				l = (Token)((ValueList)tr)[3];
-				uint k = ((Value)(Token)((ValueList)l)[0]).ToUInt();
-				Token tritem0 = nodes[k-1].node;
-				Token tritemdata = (Token)((ValueList)tritem0)[2];
+				Token endNode = nodes[endNodeId-1].node;
+				Token uid = (Token)((ValueList)endNode)[2];
 
-				x1 -= 2048 * ((Value)tritemdata[4]).ToInt() + ((Value)tritemdata[6]).ToFloat();
+				x1 -= 2048 * ((Value)uid[4]).ToInt() + ((Value)uid[6]).ToFloat();
 				// This assignment sets y0 to the end node's elevation and also takes the
 				// difference, so the final segment ends at that elevation.
-				y1 -= y0 = ((Value)tritemdata[7]).ToFloat();
-				z1 -= 2048 * ((Value)tritemdata[5]).ToInt() + ((Value)tritemdata[8]).ToFloat();
+				y1 -= y0 = ((Value)uid[7]).ToFloat();
+				z1 -= 2048 * ((Value)uid[5]).ToInt() + ((Value)uid[8]).ToFloat();
 
 				vector.d2 += vector.direction * (float) Math.Sqrt((x1*x1 + y1*y1 + z1*z1));
 
@@ -814,19 +809,19 @@ namespace GALDARA.MSTS.Mapper
 			}
 			else
 			{
-				Token tritemdata = (Token)((ValueList)junction.node)[2];
+				Token uid = (Token)((ValueList)junction.node)[2];
 
 
-				float x = 2048 * ((Value)tritemdata[4]).ToInt() + ((Value)tritemdata[6]).ToFloat();
-				float y = ((Value)tritemdata[7]).ToFloat();
-				float z = 2048 * ((Value)tritemdata[5]).ToInt() + ((Value)tritemdata[8]).ToFloat();
+				float x = 2048 * ((Value)uid[4]).ToInt() + ((Value)uid[6]).ToFloat();
+				float y = ((Value)uid[7]).ToFloat();
+				float z = 2048 * ((Value)uid[5]).ToInt() + ((Value)uid[8]).ToFloat();
 
 				// The reverse walk starts from the junction's own position and steps back through
 				// the sections down to index 1.
-				for (int i = ((Value)nx).Count - 1; i > 0; i--)
+				for (int i = sections.Count - 1; i > 0; i--)
 				{
 					float y3 = y;
-					vl = (ValueList)((ValueList)nx)[i];
+					vl = (ValueList)((ValueList)sections)[i];
 
 					float x0, y0, z0;
 					x -= x0 = 2048 * ((Value)vl[8]).ToInt() + ((Value)vl[10]).ToFloat();
