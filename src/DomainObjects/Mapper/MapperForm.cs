@@ -16,14 +16,14 @@ namespace DomainObjects.Mapper
     {
 		#region Controls 
 			
-		private MainMenu _mainMenu1;
+		private MainMenu _mainMenu;
 		private MenuItem _fileMenu;		
 		private MenuItem _fileNewMenuItem;
 		private MenuItem _fileOpenMenuItem;
 		private MenuItem _fileSaveMenuItem;
 		private MenuItem _fileSaveAsMenuItem;
 		private MenuItem _fileSaveCopyAsMenuItem;
-		private MenuItem _menuItem7;
+		private MenuItem _fileSeparatorMenuItem;
 		private MenuItem _fileExitMenuItem;
 		private MenuItem _helpMenu;
 		private MenuItem _helpAboutMenuItem;
@@ -45,7 +45,7 @@ namespace DomainObjects.Mapper
             SaveAs,
             SaveCopyAs
         }
-		private MenuItem _validate;
+		private MenuItem _validateMenuItem;
 
 		#endregion Controls 
 
@@ -136,16 +136,13 @@ namespace DomainObjects.Mapper
 			Contract.Assert.Precondition(!ValidationUtil.IsEmpty(messages), 
 				"A meaningful message is required to give the end-user feedback.");
 
-			string outputMessage;
-
 			StringBuilder messageBuffer = new StringBuilder();
 			foreach (string message in messages)
 			{
 				messageBuffer.Append(message).Append("\r\n");
 			}
-			outputMessage = messageBuffer.ToString();
 
-			return outputMessage;
+			return messageBuffer.ToString();
 		}
 
 		#endregion Helper methods
@@ -170,14 +167,14 @@ namespace DomainObjects.Mapper
 
 		private void InitializeComponent() 
 		{			
-			this._mainMenu1 = new System.Windows.Forms.MainMenu();
+			this._mainMenu = new System.Windows.Forms.MainMenu();
 			this._fileMenu = new MenuItem();
 			this._fileNewMenuItem = new MenuItem();
 			this._fileOpenMenuItem = new MenuItem();
 			this._fileSaveMenuItem = new MenuItem();
 			this._fileSaveAsMenuItem = new MenuItem();
 			this._fileSaveCopyAsMenuItem = new MenuItem();
-			this._menuItem7 = new System.Windows.Forms.MenuItem();
+			this._fileSeparatorMenuItem = new System.Windows.Forms.MenuItem();
 			this._fileExitMenuItem = new MenuItem();
 			this.viewMenu = new System.Windows.Forms.MenuItem();
 			this.viewOutputMenuItem = new System.Windows.Forms.MenuItem();			
@@ -187,15 +184,15 @@ namespace DomainObjects.Mapper
 			this._helpAboutMenuItem = new MenuItem();			
 			this._saveFileDialog = new SaveFileDialog();
 			this._openFileDialog = new OpenFileDialog();
-			this._validate = new System.Windows.Forms.MenuItem();
-			this._mainMenu1.MenuItems.AddRange(new MenuItem [] {this._fileMenu, this.viewMenu, this._repositoryMenu, this._helpMenu});
+			this._validateMenuItem = new System.Windows.Forms.MenuItem();
+			this._mainMenu.MenuItems.AddRange(new MenuItem [] {this._fileMenu, this.viewMenu, this._repositoryMenu, this._helpMenu});
 			this._fileMenu.Index = 0;
 			this._fileMenu.MenuItems.AddRange(new MenuItem [] {this._fileNewMenuItem, 
 																  this._fileOpenMenuItem, 
 																  this._fileSaveMenuItem, 
 																  this._fileSaveAsMenuItem, 
 																  this._fileSaveCopyAsMenuItem, 																  
-																  this._menuItem7,
+																  this._fileSeparatorMenuItem,
 																  this._fileExitMenuItem});
 			this._fileMenu.MergeType = MenuMerge.MergeItems;
 			this._fileMenu.Text = "&File";
@@ -221,8 +218,8 @@ namespace DomainObjects.Mapper
 			this._fileSaveCopyAsMenuItem.Index = 4;			
 			this._fileSaveCopyAsMenuItem.Text = "Sa&ve Copy As...";
 			this._fileSaveCopyAsMenuItem.Click += new System.EventHandler(this.fileSaveCopyAsMenuItem_Click);			
-			this._menuItem7.Index = 5;
-			this._menuItem7.Text = "-";
+			this._fileSeparatorMenuItem.Index = 5;
+			this._fileSeparatorMenuItem.Text = "-";
 			this._fileExitMenuItem.Index = 6;
 			this._fileExitMenuItem.Text = "E&xit";
 			this._fileExitMenuItem.Click += new System.EventHandler(this.fileExitMenuItem_Click);
@@ -234,7 +231,7 @@ namespace DomainObjects.Mapper
 			this.viewOutputMenuItem.Click += new System.EventHandler(this.viewOutputMenuItem_Click);			
 
 			this._repositoryMenu.Index = 2;
-			this._repositoryMenu.MenuItems.AddRange(new MenuItem [] {this._setRelationshipDescriptorIdsMenuItem, this._validate});
+			this._repositoryMenu.MenuItems.AddRange(new MenuItem [] {this._setRelationshipDescriptorIdsMenuItem, this._validateMenuItem});
 			this._repositoryMenu.Text = "&Repository";							
 
 			this._setRelationshipDescriptorIdsMenuItem.Index = 0;
@@ -251,18 +248,18 @@ namespace DomainObjects.Mapper
 			this._openFileDialog.DefaultExt = "xml";
 			this._openFileDialog.Filter = "Repository files|*.xml|All files|*.*";
 			// 
-			// _validate
+			// _validateMenuItem
 			// 
-			this._validate.Index = 1;
-			this._validate.Text = "Validate";
-			this._validate.Click += new System.EventHandler(this.validate_Click);
+			this._validateMenuItem.Index = 1;
+			this._validateMenuItem.Text = "Validate";
+			this._validateMenuItem.Click += new System.EventHandler(this.validateMenuItem_Click);
 			// 
 			// MapperForm
 			// 
 			this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 13F);
 			this.ClientSize = new System.Drawing.Size(792, 545);
-			this.Font = new System.Drawing.Font("Courier New", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
-			this.Menu = this._mainMenu1;
+			this.Font = new System.Drawing.Font("Courier New", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 0);
+			this.Menu = this._mainMenu;
 			this.Name = "MapperForm";
 			this.Text = "Mapper";
 			this.Closing += new System.ComponentModel.CancelEventHandler(this.MapperForm_Closing);
@@ -371,10 +368,10 @@ namespace DomainObjects.Mapper
 
 			if (DescriptorRepositoryIsEdited) 
 			{
-				DialogResult saveRepositoryDialog = MessageBox.Show(this, 
+				DialogResult saveRepositoryDialogResult = MessageBox.Show(this, 
 					"Save changes?", Application.ProductName, MessageBoxButtons.YesNoCancel);
 
-				switch (saveRepositoryDialog) 
+				switch (saveRepositoryDialogResult) 
 				{
 					case DialogResult.Yes:							
 						closeSucceeded = SaveDescriptorRepository(SaveType.Save);							
@@ -566,7 +563,7 @@ namespace DomainObjects.Mapper
 			}
 		}
 
-		private void validate_Click(object sender, EventArgs e)
+		private void validateMenuItem_Click(object sender, EventArgs e)
 		{
 			try 
 			{
