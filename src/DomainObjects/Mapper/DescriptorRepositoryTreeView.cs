@@ -18,7 +18,7 @@ namespace DomainObjects.Mapper
 			this.BorderStyle = BorderStyle.FixedSingle;
 			this.Dock = DockStyle.Fill;
 			this.BackColor = Color.White;
-			this.Font = new Font("Courier New", 10F, FontStyle.Regular, GraphicsUnit.Point, ((System.Byte) (0)));
+			this.Font = new Font("Courier New", 10F, FontStyle.Regular, GraphicsUnit.Point, 0);
 
 			this.Visible = true;
 			InitializeImageList();
@@ -51,8 +51,8 @@ namespace DomainObjects.Mapper
 						// Folder order matters: subclasses go in Nodes[0], fields in Nodes[1],
 						// references in Nodes[2] and collections in Nodes[3], so inserting a folder
 						// shifts every index used below.
-						TreeNode subclassNode = new TreeNode("Subclasses", 8, 9);
-						this.Nodes[i].Nodes.Add(subclassNode);
+						TreeNode subclassesFolderNode = new TreeNode("Subclasses", 8, 9);
+						this.Nodes[i].Nodes.Add(subclassesFolderNode);
 
 						foreach (ClassDescriptor subClassDescriptor in classDescriptor.GetSubClassDescriptors())
 						{
@@ -63,8 +63,8 @@ namespace DomainObjects.Mapper
 							this.Nodes[i].Nodes[0].Nodes.Add(subClassNode);					
 						}
 
-						TreeNode fieldNode = new TreeNode("Fields", 8, 9);
-						this.Nodes[i].Nodes.Add(fieldNode);
+						TreeNode fieldsFolderNode = new TreeNode("Fields", 8, 9);
+						this.Nodes[i].Nodes.Add(fieldsFolderNode);
 
 						// Primary key fields are listed first, followed by the other declared fields,
 						// all under the same Fields folder.
@@ -85,8 +85,8 @@ namespace DomainObjects.Mapper
 							this.Nodes[i].Nodes[1].Nodes.Add(fieldDescriptorNode);
 						}
 
-						TreeNode referenceNode = new TreeNode("References", 8, 9);
-						this.Nodes[i].Nodes.Add(referenceNode);
+						TreeNode referencesFolderNode = new TreeNode("References", 8, 9);
+						this.Nodes[i].Nodes.Add(referencesFolderNode);
 
 						foreach (ReferenceDescriptor referenceDescriptor in classDescriptor.DeclaredReferenceDescriptors)
 						{
@@ -97,8 +97,8 @@ namespace DomainObjects.Mapper
 							this.Nodes[i].Nodes[2].Nodes.Add(referenceDescriptorNode);
 						}
 
-						TreeNode collectionNode = new TreeNode("Collections", 8, 9);
-						this.Nodes[i].Nodes.Add(collectionNode);
+						TreeNode collectionsFolderNode = new TreeNode("Collections", 8, 9);
+						this.Nodes[i].Nodes.Add(collectionsFolderNode);
 
 						foreach (CollectionDescriptor collectionDescriptor in classDescriptor.DeclaredCollectionDescriptors)
 						{
