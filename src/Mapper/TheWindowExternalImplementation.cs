@@ -21,9 +21,6 @@ namespace Mapper
         public void SavePushpins(object PushPinCollection) {
             XmlDocument xmlDoc = new XmlDocument();
 
-            XmlNamespaceManager nsmgr = new XmlNamespaceManager(xmlDoc.NameTable);
-            nsmgr.AddNamespace("geo", "http://www.w3.org/2003/01/geo/wgs84_pos#");
-
             //Create root element of RSS feed
             XmlElement rss = xmlDoc.CreateElement("rss");
             rss.SetAttribute("version", "2.0");
@@ -88,7 +85,7 @@ namespace Mapper
             if (File.Exists(Path + Title + Extension)) {
 
                 int i = 1;
-                for (; File.Exists(Path + Title + " (" + (i++) + ")" + Extension);) { }
+                while (File.Exists(Path + Title + " (" + (i++) + ")" + Extension)) { }
 
                 FileName = Path + Title + " (" + (i - 1) + ")" + Extension;
            }
@@ -130,7 +127,7 @@ namespace Mapper
         }
 
         public String AddFeed(String url) {
-            //Ask user to name feedm
+            //Ask user to name feed
             String name = Microsoft.VisualBasic.Interaction.InputBox("Please enter a name for this Feed:", "Save this feed", "My feed", -1, -1);
             //Cancel returns an empty name: save nothing
             if (name.Length == 0)
@@ -174,9 +171,7 @@ namespace Mapper
 
 
         public String GetFeeds() {
-            String toreturn = "";
-
-            toreturn = "[\n";
+            String toreturn = "[\n";
 
 
             try {
